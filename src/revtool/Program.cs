@@ -7,28 +7,28 @@ using System.Text.RegularExpressions;
 using Posix;
 
 namespace revtool {
-    [HelpHeader (
-        "Ferramenta de inferência de versão de projeto do Visual Studio.",
-        "",
-        "A ferramenta permite inferir o número de versão a partir do arquivo pack.info",
-        "e o número de revisão a partir do subversion, produzindo como saída o texto:",
-        "",
-        "  X.Y.Z-ROTULO_rR",
-        "",
-        "Exemplo:",
-        "",
-        "  1.4.2-alfa_r1245"
-        )]
-    [HelpFooter (
-        "",
-        "Copyleft (ɔ) - All rights reversed."
-        )]
     class Program {
 
         /// <summary>
         /// Each property maps to one command-line option; its attributes give the short flag,
         /// argument name and help text.
         /// </summary>
+        [HelpHeader (
+            "Ferramenta de inferência de versão de projeto do Visual Studio.",
+            "",
+            "A ferramenta permite inferir o número de versão a partir do arquivo pack.info",
+            "e o número de revisão a partir do subversion, produzindo como saída o texto:",
+            "",
+            "  X.Y.Z-ROTULO_rR",
+            "",
+            "Exemplo:",
+            "",
+            "  1.4.2-alfa_r1245"
+            )]
+        [HelpFooter (
+            "",
+            "Copyleft (ɔ) - All rights reversed."
+            )]
         class Opts {
             [Opt('V')] // v1 -- pega numero de versao do pack.info (sem sufixo)
             [Help("Imprime o número da versão sem informação de rótulo ou revisão, como em: 1.4.6")]
@@ -106,7 +106,7 @@ namespace revtool {
             /// <summary>
             /// Has no flag, so it takes the positional argument.
             /// </summary>
-            [OptArg("ARQUIVO")]
+            [OptArg("ARQUIVO"), Operand("ARQUIVO")]
             [Help(
                 "Caminho do arquivo pack.info.",
                 "Por padrão um arquivo chamado `pack.info' é usado."
@@ -140,6 +140,8 @@ namespace revtool {
                 Prompt.PrintFault(cause, cause.Message);
                 return 1001;
             }
+            if (opts.Quiet.On)
+                Console.SetError(TextWriter.Null);
             try {
                 if (opts.Help.On) {
                     Prompt.PrintHelp(opts);
@@ -175,7 +177,7 @@ namespace revtool {
             }
             var content = File.ReadAllText(file);
             var version = string.Format("{0}.{1}.{2}", major, minor, small);
-            var lbl = revision.ToString();
+            var lbl = rev.ToString();
             // The -l label is written to $Pack$ only; the pack.info label and the snapshot are
             // collected but not used here.
             var xsfx = (opts.Label != null && opts.Label.On) ? "-" + opts.Label.Value : null;
@@ -221,9 +223,11 @@ namespace revtool {
             // Format libre.
             if (opts.Format.On) {
                 var lbl = suffix;
+                // A "[...]" part keeps its content without the brackets only when there is a label.
+                var fmt = Regex.Replace(opts.Format.Value, @"\[([^\]]*)\]", (lbl != null) ? "$1" : "");
                 // Arguments go in the order listed in the -f help; a null label prints as empty
                 // text.
-                Prompt.WriteLine(string.Format(opts.Format.Value, major, minor, small, lbl, rev));
+                Prompt.WriteLine(string.Format(fmt, major, minor, small, lbl, rev));
                 return;
             }
             var ver = string.Format("{0}.{1}.{2}", major, minor, small);
