@@ -178,9 +178,8 @@ namespace revtool {
             var content = File.ReadAllText(file);
             var version = string.Format("{0}.{1}.{2}", major, minor, small);
             var lbl = rev.ToString();
-            // The -l label is written to $Pack$ only; the pack.info label and the snapshot are
-            // collected but not used here.
-            var xsfx = (opts.Label != null && opts.Label.On) ? "-" + opts.Label.Value : null;
+            // The -l label overrides both the pack.info label and the inferred snapshot.
+            var xsfx = (opts.Label != null && opts.Label.On) ? "-" + opts.Label.Value : (suffix != null) ? "-" + suffix : null;
 
 
             // Edit-version

@@ -71,7 +71,7 @@ namespace revtool.Tests {
 
         [Fact]
         public void EditWritesPackAndRevKeywords () {
-            Assert.Equal("v=$Pack: 1.4.2 $\nr=$Rev: 2 $\n", Edit());
+            Assert.Equal("v=$Pack: 1.4.2-beta $\nr=$Rev: 2 $\n", Edit());
             Assert.Equal("v=$Pack: 1.4.2-rc1 $\nr=$Rev: $\n", Edit("-V", "-l", "rc1"));
             Assert.Equal("v=$Pack: $\nr=$Rev: 2 $\n", Edit("-R"));
 
