@@ -166,8 +166,10 @@ namespace revtool {
             int rev; string snapshot;
             CollectRevision(opts, out rev, out snapshot);
 
-            // A label from pack.info wins over the inferred "trunk"/"branch".
-            if (opts.InferSnapshot.On && suffix == null)
+            // The -l label overrides both the pack.info label and the inferred snapshot.
+            if (opts.Label.On)
+                suffix = opts.Label.Value;
+            else if (opts.InferSnapshot.On && suffix == null)
                 suffix = snapshot;
 
             var file = Environment.ExpandEnvironmentVariables(opts.Edit.Value);
@@ -178,8 +180,7 @@ namespace revtool {
             var content = File.ReadAllText(file);
             var version = string.Format("{0}.{1}.{2}", major, minor, small);
             var lbl = rev.ToString();
-            // The -l label overrides both the pack.info label and the inferred snapshot.
-            var xsfx = (opts.Label != null && opts.Label.On) ? "-" + opts.Label.Value : (suffix != null) ? "-" + suffix : null;
+            var xsfx = (suffix != null) ? "-" + suffix : null;
 
 
             // Edit-version
