@@ -179,11 +179,8 @@ namespace revtool {
             }
             var content = File.ReadAllText(file);
             var version = string.Format("{0}.{1}.{2}", major, minor, small);
-            var lbl = rev.ToString();
-            var xsfx = (suffix != null) ? "-" + suffix : null;
+            var sfx = (suffix != null) ? "-" + suffix : null;
 
-
-            // Edit-version
             bool editVersion = true;
             bool editRevision = true;
 
@@ -196,13 +193,13 @@ namespace revtool {
                     editVersion = false;
 
             if (editVersion) {
-                var newpack = "$Pack: " + version + xsfx + " $";
+                var newpack = "$Pack: " + version + sfx + " $";
                 // "[^$]*" stops at the next '$', so each "$Pack: ... $" is replaced in place,
                 // including earlier written values.
                 content = Regex.Replace(content, @"[$]Pack:[^$]*[$]", newpack);
             }
             if (editRevision) {
-                var newrev = "$Rev: " + lbl + " $";
+                var newrev = "$Rev: " + rev + " $";
                 content = Regex.Replace(content, @"[$]Rev:[^$]*[$]", newrev);
             }
             File.WriteAllText(file, content);
@@ -220,14 +217,13 @@ namespace revtool {
             else if (opts.InferSnapshot.On && suffix == null)
                 suffix = snapshot;
 
-            // Format libre.
+            // Free format.
             if (opts.Format.On) {
-                var lbl = suffix;
                 // A "[...]" part keeps its content without the brackets only when there is a label.
-                var fmt = Regex.Replace(opts.Format.Value, @"\[([^\]]*)\]", (lbl != null) ? "$1" : "");
+                var fmt = Regex.Replace(opts.Format.Value, @"\[([^\]]*)\]", (suffix != null) ? "$1" : "");
                 // Arguments go in the order listed in the -f help; a null label prints as empty
                 // text.
-                Prompt.WriteLine(string.Format(fmt, major, minor, small, lbl, rev));
+                Prompt.WriteLine(string.Format(fmt, major, minor, small, suffix, rev));
                 return;
             }
             var ver = string.Format("{0}.{1}.{2}", major, minor, small);
@@ -238,7 +234,7 @@ namespace revtool {
 
             // Version only.
             if (opts.PrintVersion.On) {
-                Prompt.WriteLine(string.Format("{0}", ver));
+                Prompt.WriteLine(ver);
                 return;
             }
 
