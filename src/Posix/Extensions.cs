@@ -17,7 +17,7 @@ namespace Posix {
         action(x);
       return enumerable;
     }
-    public static String ToUnderscore(this String text) {
+    public static String ToKebabCase(this String text) {
       // The leading dash is dropped, so the name must start uppercase.
       return Regex.Replace(text, @"([A-Z])", "-$1").ToLower().Substring(1);
     }

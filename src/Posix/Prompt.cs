@@ -63,31 +63,31 @@ namespace Posix {
         // OptArg take a value.
         if (typeof(Opt).IsAssignableFrom(type)) {
           var prop = new Property() { Host = target, Accessor = x, HasArg = typeof(OptArg).IsAssignableFrom(type) };
-          var attr = x.GetCustomAttributes(true).OfType<OptAttribute>().FirstOrDefault();
-          if (attr != null) {
-            prop.Flag = attr.ShortName;
-            prop.Name = attr.LongName;
+          var optAttr = x.GetCustomAttributes(true).OfType<OptAttribute>().FirstOrDefault();
+          if (optAttr != null) {
+            prop.Flag = optAttr.ShortName;
+            prop.Name = optAttr.LongName;
           } else if (x.Name == "Help") {
             prop.Flag = 'h';
             prop.Name = "help";
           }
           // Without a long name, the property name is used, so "DryRun" becomes "dry-run".
-          prop.Name = prop.Name ?? x.Name.ToUnderscore();
-          var zattr = x.GetCustomAttributes(true).OfType<OptArgAttribute>().FirstOrDefault();
-          if (zattr != null) {
-            prop.ArgName = zattr.Name;
+          prop.Name = prop.Name ?? x.Name.ToKebabCase();
+          var argAttr = x.GetCustomAttributes(true).OfType<OptArgAttribute>().FirstOrDefault();
+          if (argAttr != null) {
+            prop.ArgName = argAttr.Name;
           } else if (prop.HasArg) {
             prop.ArgName = "VALOR";
           }
-          var oattr = x.GetCustomAttributes(true).OfType<OperandAttribute>().FirstOrDefault();
-          if (oattr != null) {
+          var operandAttr = x.GetCustomAttributes(true).OfType<OperandAttribute>().FirstOrDefault();
+          if (operandAttr != null) {
             prop.IsOperand = true;
             // OperandAttribute overrides any ArgName set earlier.
-            prop.ArgName = String.IsNullOrEmpty(oattr.Name) ? x.Name : oattr.Name;
+            prop.ArgName = String.IsNullOrEmpty(operandAttr.Name) ? x.Name : operandAttr.Name;
           }
-          var sattr = x.GetCustomAttributes(true).OfType<HelpAttribute>().FirstOrDefault();
-          if (sattr != null) {
-            prop.Help = sattr.Text;
+          var helpAttr = x.GetCustomAttributes(true).OfType<HelpAttribute>().FirstOrDefault();
+          if (helpAttr != null) {
+            prop.Help = helpAttr.Text;
           }
           if (prop.Name == "help" && String.IsNullOrWhiteSpace(prop.Help))
             prop.Help = @"Imprime esta ajuda.";
@@ -112,7 +112,7 @@ namespace Posix {
       }
       if (opts != null) {
         // Each value is split on commas and appended, so "x,y" adds two items.
-        opts.Items = ((opts.Items.Cast<string>() ?? Enumerable.Empty<string>()).Concat(value.Split(','))).ToArray();
+        opts.Items = opts.Items.Concat(value.Split(',')).ToArray();
       }
     }
     public static void PrintHelp(object opts) {
@@ -125,10 +125,10 @@ namespace Posix {
         .FirstOrDefault();
       var map = MapProperties(opts);
       var collection = map.Values;
-      var oprop = collection.FirstOrDefault(p => p.IsOperand);
+      var operand = collection.FirstOrDefault(p => p.IsOperand);
       // Except also removes duplicates, since a flagged option appears under both keys. With no
       // operand it excludes only a null.
-      var oparl = collection.Except(oprop.AsSingle());
+      var options = collection.Except(operand.AsSingle());
       Console.WriteLine(header);
       var usages = opts.GetType().GetCustomAttributes(true).OfType<HelpUsageAttribute>();
       if (usages.Any()) {
@@ -144,16 +144,16 @@ namespace Posix {
         Console.Write("  ");
         Console.Write(exe);
         Console.Write(" ");
-        if (oparl.Any())
+        if (options.Any())
           Console.Write("Opções ");
-        if (oprop != null) {
-          Console.Write(oprop.ArgName);
+        if (operand != null) {
+          Console.Write(operand.ArgName);
         }
         Console.Out.WriteLine();
       }
-      if (oparl.Any()) {
+      if (options.Any()) {
         Console.WriteLine("Opções:");
-        foreach (var o in oparl) {
+        foreach (var o in options) {
           Console.Write("  ");
           if (o.Flag != null) {
             Console.Write("-");
@@ -178,11 +178,11 @@ namespace Posix {
             }
         }
       }
-      if (oprop != null && !String.IsNullOrWhiteSpace(oprop.Help)) {
+      if (operand != null && !String.IsNullOrWhiteSpace(operand.Help)) {
         Console.WriteLine("Operando:");
         Console.Write("  ");
-        Console.WriteLine(oprop.ArgName);
-        foreach (var x in oprop.Help.Split('\n', '\r').Where(x => !String.IsNullOrWhiteSpace(x))) {
+        Console.WriteLine(operand.ArgName);
+        foreach (var x in operand.Help.Split('\n', '\r').Where(x => !String.IsNullOrWhiteSpace(x))) {
           Console.Write("          ");
           Console.WriteLine(x);
         }        
